@@ -12,6 +12,9 @@ namespace MemoTree.Services;
 /// </summary>
 public static class DataService
 {
+    // MigrateToHtml decodes old RTF memos as code page 1252, which .NET has only through this provider.
+    static DataService() => System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+
     // AppDataDir はデータフォルダ変更に対応したプロパティ
     public static string AppDataDir
         => string.IsNullOrWhiteSpace(AppSettings.Current.DataFolder)

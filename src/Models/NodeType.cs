@@ -1,0 +1,7 @@
+namespace MemoTree.Models;
+
+public enum NodeType
+{
+    Memo,
+    Pdf
+}

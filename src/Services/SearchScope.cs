@@ -1,0 +1,8 @@
+namespace MemoTree.Services;
+
+public enum SearchScope
+{
+    Node,
+    Document,
+    AllDocuments
+}

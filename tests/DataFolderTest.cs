@@ -1,0 +1,22 @@
+using MemoTree.Services;
+
+// AppSettings.Current is one static instance, so the tests take turns with it.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MemoTree.Tests;
+
+/// <summary>Points the data folder at a temporary folder of the test's own.</summary>
+public abstract class DataFolderTest : IDisposable
+{
+    protected readonly string Dir = Directory.CreateTempSubdirectory("memotree-").FullName;
+
+    protected DataFolderTest() => AppSettings.Current.DataFolder = Dir;
+
+    protected string DataFile(int docIndex) => Path.Combine(Dir, $"memo_data{docIndex + 1}.json");
+
+    public void Dispose()
+    {
+        AppSettings.Current.DataFolder = string.Empty;
+        Directory.Delete(Dir, recursive: true);
+    }
+}
