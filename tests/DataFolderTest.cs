@@ -5,6 +5,14 @@ using MemoTree.Services;
 
 namespace MemoTree.Tests;
 
+internal static class SettingsFolder
+{
+    // settings.json goes under ApplicationData, which on Linux follows XDG_CONFIG_HOME: a temporary folder here.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseTemporaryFolder() =>
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("memotree-config-").FullName);
+}
+
 /// <summary>Points the data folder at a temporary folder of the test's own.</summary>
 public abstract class DataFolderTest : IDisposable
 {

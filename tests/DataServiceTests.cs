@@ -87,7 +87,7 @@ public class DataServiceTests : DataFolderTest
     public void Load_MigratesRtfAndPlainTextMemosToHtml_AndWritesThemBack()
     {
         var base64 = new MemoNode { Content = "RTF:" + Convert.ToBase64String(Encoding.ASCII.GetBytes(@"{\rtf1 hello\par world}")) };
-        base64.Children.Add(new MemoNode { Content = @"{\rtf1{\*\generator x;}a\u26085?b}" });
+        base64.Children.Add(new MemoNode { Content = @"{\rtf1{\fonttbl{\f0 Arial;}}{\colortbl;\red0\green0\blue0;}{\stylesheet{\s0 Normal;}}{\*\generator x;}a\u26085?b}" });
         DataService.Save(new ObservableCollection<MemoNode>
         {
             base64,
@@ -100,6 +100,17 @@ public class DataServiceTests : DataFolderTest
             loaded.SelectMany(n => n.Children.Prepend(n)).Select(n => n.Content).ToArray();
         Assert.Equal(expected, Contents(DataService.Load(0)));
         Assert.Equal(expected, Contents(JsonSerializer.Deserialize<List<MemoNode>>(File.ReadAllText(DataFile(0)))!));
+    }
+
+    [Fact]
+    public void Load_UnreadableFile_ThrowsAndLeavesFileAndBackupsAlone()
+    {
+        DataService.Save(Tree(), 0);
+        using (new FileStream(DataFile(0), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => DataService.Load(0));
+
+        Assert.Empty(DataService.ListBackups(0));
+        Assert.Equal("root", Assert.Single(DataService.Load(0)).Title);
     }
 
     [Fact]

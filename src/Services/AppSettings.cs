@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace MemoTree.Services
 {
@@ -14,7 +15,9 @@ namespace MemoTree.Services
 
         private static readonly string FilePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MemoTree", "settings.json");
-        private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+        // NaN, the unset window position, is written and read as the string "NaN".
+        private static readonly JsonSerializerOptions JsonOptions = new()
+            { WriteIndented = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
         /// <summary>
         /// Missing, unreadable or malformed files, and JSON that is just null, all fall back to

@@ -48,8 +48,9 @@ public static class DataService
     }
 
     /// <summary>
-    /// Never throws for unreadable data. A missing, corrupt or null-deserializing file yields the
-    /// default tree instead, and the next Save overwrites that file.
+    /// A missing, corrupt or null-deserializing file yields the default tree instead, and the next
+    /// Save overwrites that file. A file that exists but cannot be read throws, so that its data is
+    /// never replaced by the default tree.
     /// </summary>
     public static ObservableCollection<MemoNode> Load(int docIndex = 0)
     {
@@ -67,12 +68,11 @@ public static class DataService
         if (!File.Exists(path))
             return CreateDefaultData(docIndex);
 
+        // The raw text is backed up before parsing, so a file that fails to deserialize still
+        // lands in backup generation 1.
+        var json = File.ReadAllText(path);
         try
         {
-            // The raw text is backed up before parsing, so a file that fails to deserialize still
-            // lands in backup generation 1.
-            var json = File.ReadAllText(path);
-
             // 読み込んだJSONをバックアップ世代にローテーション
             RotateBackups(json, docIndex);
 
@@ -96,8 +96,7 @@ public static class DataService
             }
         }
         catch { }
-        // Reached both when the file is missing and on any exception from read, rotation, parse or
-        // migration.
+        // Reached on any exception from parse or migration.
         return CreateDefaultData(docIndex);
     }
 
@@ -110,6 +109,10 @@ public static class DataService
         // because of backups.
         try
         {
+            // 1世代目と同じ内容なら、同じ写しで古い世代を押し出さない
+            var gen1 = BackupPath(docIndex, 1);
+            if (File.Exists(gen1) && File.ReadAllText(gen1) == currentJson) return;
+
             // 5世代目を削除
             var gen5 = BackupPath(docIndex, 5);
             // Generation 5 is dropped first so the shift below never has to overwrite the oldest
@@ -260,8 +263,8 @@ public static class DataService
         {
             var sb = new System.Text.StringBuilder();
             int i = 0;
-            // skipDest is true while inside a group opened with {\*. Text there is metadata, not
-            // body content.
+            // skipDest is true while inside a group opened with {\*, {\fonttbl, {\colortbl or
+            // {\stylesheet. Text there is metadata, not body content.
             bool skipDest = false;   // \* destination group を読み飛ばす
             // Each '{' saves the outer skip state and its matching '}' restores it, so skipping
             // ends with the group. Unbalanced '}' is ignored.
@@ -276,8 +279,9 @@ public static class DataService
                     // The state is pushed before any change, so the closing brace returns to the
                     // parent group's state.
                     groupStack.Push(skipDest);
-                    // 次が \* なら destination group → skip
-                    if (i + 2 < rtf.Length && rtf[i + 1] == '\\' && rtf[i + 2] == '*')
+                    // 次が \* なら destination group → skip（フォント表・色表・スタイルシートも本文ではない）
+                    var next = rtf.AsSpan(i + 1);
+                    if (next.StartsWith(@"\*") || next.StartsWith(@"\fonttbl") || next.StartsWith(@"\colortbl") || next.StartsWith(@"\stylesheet"))
                         skipDest = true;
                     i++;
                     continue;

@@ -116,7 +116,7 @@ internal static class QuillEditorHtml
   /* ロック時スタイル */
   .ql-editor.ql-locked {
     cursor: default;
-    background-color: #fff0c8 !important;
+    background-color: #fff0c8;
   }
 
   /* ── テーブルスタイル ── */

@@ -214,8 +214,9 @@ namespace MemoTree.ViewModels
 
             _autoSaveTimer = new DispatcherTimer();
             // A tick writes only when there are unsaved changes. If Save throws, IsDirty stays
-            // set, so the next tick tries again and shows the error again.
-            _autoSaveTimer.Tick += (_, _) => { if (_isDirty) Save(); };
+            // set, so the next tick tries again and shows the error again. The timer stops while
+            // Save runs, so no tick opens another error box while one is open.
+            _autoSaveTimer.Tick += (_, _) => { if (_isDirty) { _autoSaveTimer.Stop(); Save(); UpdateAutoSaveTimer(); } };
             UpdateAutoSaveTimer();
         }
 
@@ -229,9 +230,10 @@ namespace MemoTree.ViewModels
             if (newIndex == _activeDocumentIndex) return;
 
             // 未保存の変更があれば確認
+            var r = MessageBoxResult.None;
             if (_isDirty)
             {
-                var r = MessageBox.Show(
+                r = MessageBox.Show(
                     $"「{ActiveDocumentName}」に未保存の変更があります。保存しますか？",
                     "ドキュメント切替",
                     MessageBoxButton.YesNoCancel,
@@ -241,12 +243,15 @@ namespace MemoTree.ViewModels
                 if (r == MessageBoxResult.Yes) Save();
             }
 
-            // 現ドキュメントをディスクに書き出してから切替え
-            DataService.Save(RootNodes, _activeDocumentIndex);
+            // 現ドキュメントをディスクに書き出してから切替え（「いいえ」で破棄した変更は書き出さない）
+            if (r != MessageBoxResult.No) DataService.Save(RootNodes, _activeDocumentIndex);
 
             // 新ドキュメントをロード
             RootNodes.Clear();
+            // 選択解除で旧ドキュメントの最終選択ノードIDが消えないよう残す
+            var lastSelectedId = AppSettings.Current.GetLastSelectedNodeId(_activeDocumentIndex);
             SelectedNode = null;
+            AppSettings.Current.SetLastSelectedNodeId(_activeDocumentIndex, lastSelectedId);
             foreach (var node in DataService.Load(newIndex))
                 RootNodes.Add(node);
 

@@ -69,13 +69,23 @@ namespace MemoTree.Views
             }
 
             // The selected node is passed for every scope, but the check above rejects the Node
-            // scope only when it is null.
-            List<SearchResult> results = SearchService.Search(
-                keyword,
-                scope,
-                _main.ActiveDocIndexPublic,
-                _main.RootNodesPublic,
-                _main.SelectedNodePublic);
+            // scope only when it is null. Another document that cannot be read from disk makes
+            // the search fail rather than pass over it.
+            List<SearchResult> results;
+            try
+            {
+                results = SearchService.Search(
+                    keyword,
+                    scope,
+                    _main.ActiveDocIndexPublic,
+                    _main.RootNodesPublic,
+                    _main.SelectedNodePublic);
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = $"検索に失敗しました: {ex.Message}";
+                return;
+            }
 
             _suppressSelection = true;
             try
