@@ -19,7 +19,7 @@ public static class DataService
     public static string AppDataDir
         => string.IsNullOrWhiteSpace(AppSettings.Current.DataFolder)
            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MemoTree")
-           : AppSettings.Current.DataFolder!;
+           : AppSettings.Current.DataFolder;
 
     /// <summary>
     /// One options instance serves every save, load and clone, so files written by Save always

@@ -96,8 +96,7 @@ public static class SearchService
             foreach (var line in HtmlToLines(node.Content))
             {
                 if (line.Length == 0) continue;
-                bool match = line.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0;
-                if (match)
+                if (line.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0)
                     results.Add(new SearchResult
                     {
                         DocIndex = docIndex, DocName = docName,

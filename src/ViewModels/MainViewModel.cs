@@ -416,8 +416,7 @@ namespace MemoTree.ViewModels
         private bool CanMoveIn()
         {
             if (_selectedNode == null) return false;
-            var col = CurrentCollection();
-            return col.IndexOf(_selectedNode) > 0;
+            return CurrentCollection().IndexOf(_selectedNode) > 0;
         }
 
         private void MoveIn()

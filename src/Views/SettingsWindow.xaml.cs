@@ -84,11 +84,9 @@ namespace MemoTree.Views
         // テーマに合わせてコントロールの色を動的に変える
         private void ApplyThemeColors()
         {
-            // ホストウィンドウを MainWindow として直接参照する
-            var host = _main;
-            var bgBrush     = (System.Windows.Media.Brush)host.FindResource("BgSurfaceBrush");
-            var borderBrush = (System.Windows.Media.Brush)host.FindResource("BorderSubtleBrush");
-            var textBrush   = (System.Windows.Media.Brush)host.FindResource("TextPrimaryBrush");
+            var bgBrush     = (System.Windows.Media.Brush)_main.FindResource("BgSurfaceBrush");
+            var borderBrush = (System.Windows.Media.Brush)_main.FindResource("BorderSubtleBrush");
+            var textBrush   = (System.Windows.Media.Brush)_main.FindResource("TextPrimaryBrush");
 
             foreach (var tb in new[] { DocName0, DocName1, DocName2 })
             {
