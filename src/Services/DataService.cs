@@ -166,7 +166,7 @@ public static class DataService
             var currentPath = DataFilePath(docIndex);
             // Generation 0 sits outside the 1 to 5 rotation, so the next load does not push it
             // out. A second restore overwrites it.
-            var preserve = Path.Combine(AppDataDir, $"memo_data{docIndex + 1}.bak.0.json");
+            var preserve = BackupPath(docIndex, 0);
             if (File.Exists(currentPath))
                 File.Copy(currentPath, preserve, overwrite: true);
 

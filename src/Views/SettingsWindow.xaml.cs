@@ -184,7 +184,7 @@ namespace MemoTree.Views
             // 文書名
             bool docNamesChanged = false;
             string[] docNames = { DocName0.Text.Trim(), DocName1.Text.Trim(), DocName2.Text.Trim() };
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < docNames.Length; i++)
             {
                 // A blank name never overwrites a stored one, so clearing a box keeps the old
                 // name.
