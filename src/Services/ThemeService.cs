@@ -4,12 +4,12 @@ namespace MemoTree.Services;
 
 public static class ThemeService
 {
-    /// <summary>
-    /// Any value other than "Light" selects the dark theme.
-    /// </summary>
     private const string DarkUri  = "Themes/Colors.Dark.xaml";
     private const string LightUri = "Themes/Colors.Light.xaml";
 
+    /// <summary>
+    /// Any value other than "Light" selects the dark theme.
+    /// </summary>
     public static void Apply(string theme)
     {
         var uri  = new Uri(theme == "Light" ? LightUri : DarkUri, UriKind.Relative);

@@ -128,7 +128,6 @@ namespace MemoTree.ViewModels
                 AppSettings.Current.FontFamily = value;
                 AppSettings.Current.Save();
                 OnPropertyChanged(nameof(CurrentFont));
-                OnPropertyChanged(nameof(CurrentFont));
             }
         }
 
